@@ -6,7 +6,7 @@ using System.Net.Mail;
 using System.Management;
 using System.Reflection;
 using ICSharpCode.SharpZipLib.Zip;
-using ICSharpCode.SharpZipLib.Checksums;
+using ICSharpCode.SharpZipLib.Checksum;
 
 namespace renvavel.utility.UnhandledException
 {

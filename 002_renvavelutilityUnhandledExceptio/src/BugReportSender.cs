@@ -53,7 +53,7 @@ namespace renvavel.utility.UnhandledException
 
                 new SmtpClient()
                 {
-                    Host = "smtp.gmail.com",
+                    Host = Environment.GetEnvironmentVariable("BUGREPORT_SMTP_HOST") ?? "smtp.gmail.com",
                     EnableSsl = true,
                     Port = 587,
                     Credentials = new NetworkCredential("reportsender@reports.example", "YOUR_SMTP_PASSWORD")
