@@ -102,14 +102,17 @@ namespace renvavel.utility.Tests
             Log.Line("line two");
             string message = "dialog test " + Guid.NewGuid();
 
+            string status;
             using (UnhandledExceptionForm dialog = new UnhandledExceptionForm(new BoardIOException(message)))
             {
                 dialog.Show();
                 ((Button)dialog.Controls["sendButton"]).PerformClick();
-                Assert.Equal("The bug report was sent.", dialog.Controls["statusLabel"].Text);
+                status = dialog.Controls["statusLabel"].Text;
             }
             // Lets the dialog's window really go, so that no later test finds it by its title.
             Application.DoEvents();
+
+            Assert.Equal("The bug report was sent.", status);
 
             string mail = File.ReadAllText(Mails().Except(before).Single());
             Assert.Contains("To: bugintake@reports.example", mail);
