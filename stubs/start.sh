@@ -8,7 +8,9 @@ if [ ! -f cert.pem ]; then
   openssl req -x509 -newkey rsa:2048 -nodes -days 3650 -keyout key.pem -out cert.pem \
     -subj /CN=localhost -addext subjectAltName=DNS:localhost 2>/dev/null || exit 1
 fi
-cert-sync --user cert.pem >/dev/null || exit 1
+# cert-sync files a certificate under its subject's hash, so replacing an earlier stand-in's certificate
+# for localhost removes the new one too: a second run adds it back.
+cert-sync --user cert.pem >/dev/null && cert-sync --user cert.pem >/dev/null || exit 1
 
 up 587 || setsid /usr/bin/python3 smtp.py >smtp.out 2>&1 </dev/null &
 up 8080 || setsid php -S 127.0.0.1:8080 -t . >php.out 2>&1 </dev/null &
