@@ -10,8 +10,6 @@ namespace renvavel.utility.Tests
 {
     public class LogTests
     {
-        static readonly string Stubs = Path.GetFullPath(Path.Combine(typeof(LogTests).Assembly.Location, "..", "..", "..", "..", "..", "stubs"));
-
         [Fact]
         public void FileLogHoldsTimeStampedLinesAndSkipsNull()
         {
@@ -33,7 +31,7 @@ namespace renvavel.utility.Tests
         [Fact]
         public void LinesReachTheLogServerWithTheSessionOfTheFirstReply()
         {
-            string received = Path.Combine(Stubs, "log-lines.txt");
+            string received = Path.Combine(UnhandledExceptionTests.Stubs, "log-lines.txt");
             string first = "first " + Guid.NewGuid();
             string second = "second & more " + Guid.NewGuid();
             Log.serverURL = "http://127.0.0.1:8080/";

@@ -16,7 +16,7 @@ namespace renvavel.utility.Tests
     public class UnhandledExceptionTests
     {
         static readonly string Bin = Path.GetDirectoryName(typeof(UnhandledExceptionTests).Assembly.Location);
-        static readonly string Stubs = Path.GetFullPath(Path.Combine(Bin, "..", "..", "..", "..", "stubs"));
+        internal static readonly string Stubs = Path.GetFullPath(Path.Combine(Bin, "..", "..", "..", "..", "stubs"));
         static readonly string MailDir = Path.Combine(Stubs, "mail", "new");
 
         static Dictionary<string, string> ReadZip(ZipFile zip)
