@@ -5,6 +5,7 @@ using System.IO;
 using System.Linq;
 using System.Text.RegularExpressions;
 using System.Windows.Forms;
+using System.Xml;
 using ICSharpCode.SharpZipLib.Zip;
 using renvavel.utility.customExceptions;
 using renvavel.utility.logging;
@@ -69,10 +70,14 @@ namespace renvavel.utility.Tests
             Dictionary<string, string> entries = ReadZip(new ZipFile(generator.GenerateBugReport()));
 
             Assert.Equal(new[] { "bugReport.xml", "log0.txt", "log1.txt" }, entries.Keys.OrderBy(k => k));
-            Assert.Contains("<Exception System.InvalidOperationException>", entries["bugReport.xml"]);
-            Assert.Contains("outer message", entries["bugReport.xml"]);
-            Assert.Contains("<Exception System.ArgumentException>", entries["bugReport.xml"]);
-            Assert.Contains("inner message", entries["bugReport.xml"]);
+            XmlDocument report = new XmlDocument();
+            report.LoadXml(entries["bugReport.xml"]);
+            XmlElement outer = (XmlElement)report.SelectSingleNode("/report/Exception");
+            Assert.Equal("System.InvalidOperationException", outer.GetAttribute("Type"));
+            Assert.Equal("outer message", outer["Message"].InnerText);
+            XmlElement inner = (XmlElement)outer.SelectSingleNode("InnerException/Exception");
+            Assert.Equal("System.ArgumentException", inner.GetAttribute("Type"));
+            Assert.Equal("inner message", inner["Message"].InnerText);
             Assert.Equal("log zero", entries["log0.txt"]);
             Assert.Equal("log one", entries["log1.txt"]);
             Assert.False(File.Exists(log0) || File.Exists(log1));
@@ -118,7 +123,7 @@ namespace renvavel.utility.Tests
             Assert.Contains("To: bugintake@reports.example", mail);
             string attachment = Regex.Match(mail, @"filename=bugReport\.zip\r?\n\r?\n([A-Za-z0-9+/=\r\n]+)").Groups[1].Value;
             Dictionary<string, string> entries = ReadZip(new ZipFile(new MemoryStream(Convert.FromBase64String(attachment))));
-            Assert.Contains("<Exception " + typeof(BoardIOException).FullName + ">", entries["bugReport.xml"]);
+            Assert.Contains("<Exception Type=\"" + typeof(BoardIOException).FullName + "\">", entries["bugReport.xml"]);
             Assert.Contains(message, entries["bugReport.xml"]);
             Assert.Matches(@": line one\r?\n.*: line two", entries["log.txt"]);
             Assert.Contains("hardware.xml", entries.Keys);

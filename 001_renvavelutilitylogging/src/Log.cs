@@ -89,13 +89,17 @@ namespace renvavel.utility.logging
             try
             {
                 WebRequest req = WebRequest.Create(URI);
-                WebResponse resp = req.GetResponse();
-                StreamReader sr = new StreamReader(resp.GetResponseStream());
-                return sr.ReadToEnd().Trim();
+                using (WebResponse resp = req.GetResponse())
+                using (StreamReader sr = new StreamReader(resp.GetResponseStream()))
+                {
+                    return sr.ReadToEnd().Trim();
+                }
             }
             catch (Exception e)
             {
-                return string.Empty;
+                // A failed request reaches serverReportThread, which keeps the line and counts the
+                // failure.
+                throw;
             }
         }
 
@@ -123,7 +127,10 @@ namespace renvavel.utility.logging
                     }
                     // The line is removed only after the request returns, so a thrown exception
                     // leaves it at the head and it is sent again on the next pass.
-                    lineQueue.RemoveFirst();
+                    lock (lineQueue)
+                    {
+                        lineQueue.RemoveFirst();
+                    }
                 }
                 catch (Exception e)
                 {
@@ -148,7 +155,11 @@ namespace renvavel.utility.logging
 
             if (!string.IsNullOrEmpty(serverURL))
             {
-                lineQueue.AddLast(line);
+                // The logging thread removes lines from the same list.
+                lock (lineQueue)
+                {
+                    lineQueue.AddLast(line);
+                }
             }
         }
 

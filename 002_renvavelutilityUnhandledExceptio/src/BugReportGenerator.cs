@@ -5,6 +5,7 @@ using System.Diagnostics;
 using System.Net.Mail;
 using System.Management;
 using System.Reflection;
+using System.Security;
 using ICSharpCode.SharpZipLib.Zip;
 using ICSharpCode.SharpZipLib.Checksum;
 
@@ -43,18 +44,18 @@ namespace renvavel.utility.UnhandledException
         /// </summary>
         private void ReportException(Exception e)
         {
-            Line("<Exception " + e.GetType().ToString() + ">");
+            Line("<Exception Type=\"" + e.GetType().ToString() + "\">");
             
             if (e.Message != null)
             {
-                Line("<Message>" + e.Message + "</message>");
+                Line("<Message>" + SecurityElement.Escape(e.Message) + "</Message>");
                 string message = e.GetType().ToString() + ": " + e.Message;
                 logging.Log.Line(message);
             }
 
             if (e.StackTrace != null)
             {
-                Line("<StackTrace>" + e.StackTrace.ToString() + "</StackTrace>");
+                Line("<StackTrace>" + SecurityElement.Escape(e.StackTrace.ToString()) + "</StackTrace>");
                 logging.Log.Line("StackTrace: " + Environment.NewLine + e.StackTrace.ToString());
             }
 
@@ -128,7 +129,7 @@ namespace renvavel.utility.UnhandledException
                             if (pd.Value != null)
                             {
                                 sw.WriteLine("<" + pd.Name + ">" +
-                                    pd.Value.ToString().Replace(">", " />") +
+                                    SecurityElement.Escape(pd.Value.ToString()) +
                                     "</" + pd.Name + ">");
                             }
                         }
@@ -188,6 +189,7 @@ namespace renvavel.utility.UnhandledException
                 }
                 Line("</modules>");
                 Line("</process>");
+                p.Dispose();
             }
             Line("</Processes>");
         }

@@ -13,7 +13,7 @@ namespace renvavel.utility.UnhandledException
         /// </summary>
         public static bool Send(string pathToBugReport)
         {
-            MailMessage mail;
+            MailMessage mail = null;
 
             try
             {
@@ -51,19 +51,30 @@ namespace renvavel.utility.UnhandledException
                 // is given.
                 mail.Attachments[0].Name = "bugReport.zip";
 
-                new SmtpClient()
+                using (SmtpClient client = new SmtpClient()
                 {
                     Host = Environment.GetEnvironmentVariable("BUGREPORT_SMTP_HOST") ?? "smtp.gmail.com",
                     EnableSsl = true,
                     Port = 587,
                     Credentials = new NetworkCredential("reportsender@reports.example", "YOUR_SMTP_PASSWORD")
-                }.Send(mail);
+                })
+                {
+                    client.Send(mail);
+                }
                 // Reaching here means Send did not throw; nothing confirms delivery to the
                 // recipient.
                 return true;
             }
             catch {
                 return false;
+            }
+            finally
+            {
+                // Disposing the mail closes the report file that the attachment holds open.
+                if (mail != null)
+                {
+                    mail.Dispose();
+                }
             }
         }
     }

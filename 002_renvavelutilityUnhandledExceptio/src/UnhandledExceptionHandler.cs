@@ -98,12 +98,13 @@ namespace renvavel.utility.UnhandledException
         public static void FirstChanceExceptionHandler(object sender, Exception e)
         {
             // Only forwards when at least one listener is registered; with none the call is a
-            // no-op.
-            if (_firstChanceExceptionHandler != null)
+            // no-op. The field is read once, so a listener removed meanwhile cannot make it null.
+            FirstChanceExceptionHandler handler = _firstChanceExceptionHandler;
+            if (handler != null)
             {
                 // Invokes all combined listeners in registration order; an exception from one
                 // stops the rest.
-                _firstChanceExceptionHandler(sender, e);
+                handler(sender, e);
             }
         }
     }
