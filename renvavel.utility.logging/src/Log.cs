@@ -51,8 +51,7 @@ namespace renvavel.utility.logging
                 // GetTempFileName already creates an empty file; File.Create then truncates it and
                 // opens it for writing.
                 string logFileName = Path.GetTempFileName();
-                var newFile = File.Create(logFileName);
-                logFile = new StreamWriter(newFile);
+                logFile = new StreamWriter(File.Create(logFileName));
                 logPath = logFileName;
             }
             catch (Exception)
@@ -86,20 +85,13 @@ namespace renvavel.utility.logging
 
         private static string HttpGet(string URI)
         {
-            try
+            // A failed request throws to serverReportThread, which keeps the line and counts the
+            // failure.
+            WebRequest req = WebRequest.Create(URI);
+            using (WebResponse resp = req.GetResponse())
+            using (StreamReader sr = new StreamReader(resp.GetResponseStream()))
             {
-                WebRequest req = WebRequest.Create(URI);
-                using (WebResponse resp = req.GetResponse())
-                using (StreamReader sr = new StreamReader(resp.GetResponseStream()))
-                {
-                    return sr.ReadToEnd().Trim();
-                }
-            }
-            catch (Exception e)
-            {
-                // A failed request reaches serverReportThread, which keeps the line and counts the
-                // failure.
-                throw;
+                return sr.ReadToEnd().Trim();
             }
         }
 
@@ -118,12 +110,12 @@ namespace renvavel.utility.logging
                     // Only the message is URL-encoded; computer, application and session are
                     // appended as they are.
                     string url = serverURL + "log.php?computer=" + computer + "&application=" + application + "&message=" + WebUtility.UrlEncode(lineQueue.First.Value) + (string.IsNullOrEmpty(session) ? string.Empty : "&session=" + session);
-                    string s = HttpGet(url);
-                    if (s.Trim() != string.Empty)
+                    string reply = HttpGet(url);
+                    if (reply.Trim() != string.Empty)
                     {
                         // An empty reply keeps the current session, so the first non-empty reply
                         // issues it and later replies may replace it.
-                        session = s;
+                        session = reply;
                     }
                     // The line is removed only after the request returns, so a thrown exception
                     // leaves it at the head and it is sent again on the next pass.
