@@ -49,14 +49,13 @@ namespace renvavel.utility.UnhandledException
             if (e.Message != null)
             {
                 Line("<Message>" + SecurityElement.Escape(e.Message) + "</Message>");
-                string message = e.GetType().ToString() + ": " + e.Message;
-                logging.Log.Line(message);
+                logging.Log.Line(e.GetType().ToString() + ": " + e.Message);
             }
 
             if (e.StackTrace != null)
             {
-                Line("<StackTrace>" + SecurityElement.Escape(e.StackTrace.ToString()) + "</StackTrace>");
-                logging.Log.Line("StackTrace: " + Environment.NewLine + e.StackTrace.ToString());
+                Line("<StackTrace>" + SecurityElement.Escape(e.StackTrace) + "</StackTrace>");
+                logging.Log.Line("StackTrace: " + Environment.NewLine + e.StackTrace);
             }
 
             if (e.InnerException != null)
@@ -121,8 +120,7 @@ namespace renvavel.utility.UnhandledException
                     // error element and the others still run.
                     foreach (ManagementObject mo in win32Search.Get())
                     {
-                        PropertyDataCollection col = mo.Properties;
-                        foreach (PropertyData pd in col)
+                        foreach (PropertyData pd in mo.Properties)
                         {
                             // Null properties are skipped, so absent values produce no element at
                             // all.
@@ -151,8 +149,7 @@ namespace renvavel.utility.UnhandledException
         {
             Line("<Processes>");
 
-            Process[] processes = Process.GetProcesses();
-            foreach (Process p in processes)
+            foreach (Process p in Process.GetProcesses())
             {
                 // Reading details of other processes often throws for access or 32/64-bit reasons;
                 // the error is recorded and the loop moves on.
@@ -175,8 +172,7 @@ namespace renvavel.utility.UnhandledException
                 try
                 {
                     Line("<modules>");
-                    ProcessModuleCollection pmc = p.Modules;
-                    foreach (ProcessModule pm in pmc)
+                    foreach (ProcessModule pm in p.Modules)
                     {
                         Line("<ModuleName>" + pm.ModuleName + "</ModuleName>");
                         Line("<FileName>" + pm.FileName.Trim() + "</FileName>");
@@ -197,8 +193,7 @@ namespace renvavel.utility.UnhandledException
         private void ReportLoadedAssemblies()
         {
             Line("<LoadedAssemblies>");
-            Assembly[] aa = AppDomain.CurrentDomain.GetAssemblies();
-            foreach (Assembly a in aa)
+            foreach (Assembly a in AppDomain.CurrentDomain.GetAssemblies())
             {
                 Line("<Assembly>");
                 Line("<Name>" + a.GetName().Name + "</Name>");
@@ -322,9 +317,9 @@ namespace renvavel.utility.UnhandledException
             if (logPaths.Count > 1)
             {
                 int i = 0;
-                foreach (string l in logPaths)
+                foreach (string logPath in logPaths)
                 {
-                    AddPackFile(l, "log" + i++ + ".txt");
+                    AddPackFile(logPath, "log" + i++ + ".txt");
                 }
             }
             else if (logPaths.Count == 1)
@@ -351,14 +346,14 @@ namespace renvavel.utility.UnhandledException
             }
         }
 
-        internal void AddLog(string p)
+        internal void AddLog(string logPath)
         {
-            // IsNullOrEmpty already covers null; only files existing at this time are kept.
-            if (p != null && !String.IsNullOrEmpty(p))
+            // Only files existing at this time are kept.
+            if (!String.IsNullOrEmpty(logPath))
             {
-                if (File.Exists(p))
+                if (File.Exists(logPath))
                 {
-                    logPaths.AddLast(p);
+                    logPaths.AddLast(logPath);
                 }
             }
         }
